@@ -402,31 +402,6 @@ namespace MS3_Patch
     }
 
     /// <summary>
-    /// Field order matches the order in which CompareDriverVersions compares them.
-    /// </summary>
-    private struct DRIVER_VER_INFO
-    {
-      public DRIVER_VER_INFO(uint year, uint month, uint day, uint major, uint minor, uint build, uint priv)
-      {
-        this.year = year;
-        this.month = month;
-        this.day = day;
-        this.major = major;
-        this.minor = minor;
-        this.build = build;
-        this.priv = priv;
-      }
-
-      public uint year;
-      public uint month;
-      public uint day;
-      public uint major;
-      public uint minor;
-      public uint build;
-      public uint priv;
-    }
-
-    /// <summary>
     /// Checks the different fields of two DRIVER_VER_INFO structs
     /// </summary>
     /// <param name="vi1">Driver version info 1</param>

@@ -252,7 +252,7 @@ namespace MS3_Patch
                     // version. It is written back at the end only if every step succeeded. A
                     // missing key gives a null subKey, which lands in the catch, and the run
                     // carries on.
-                    using (RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\DorneBex", true))
+                    using (RegistryKey subKey = baseKey.OpenSubKey("SOFTWARE\\Juniper Systems", true))
                     {
                         // Deletes the outdated Patch Version - was a mix of text and numbers
                         subKey.DeleteValue("PatchJDate", false);
@@ -418,7 +418,7 @@ namespace MS3_Patch
                     {
                         using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                         {
-                            using (RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\DorneBex", true))
+                            using (RegistryKey subKey = baseKey.OpenSubKey("SOFTWARE\\Juniper Systems", true))
                             {
                                 // The value stored is PATCH_VERSION followed by ".0"; for example,
                                 // 12 is stored as "12.0".

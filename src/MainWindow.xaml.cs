@@ -39,6 +39,7 @@ namespace MS3_Patch
         private const int WET_06_VER = 19;
 
         private bool bMesa3 = false;
+        private bool bSelvatro = false;
         private bool bPassiveInstall = false;
         private bool bTopcon = false;
         private bool bUpdateCell = false;
