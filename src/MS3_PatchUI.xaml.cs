@@ -116,8 +116,8 @@ namespace MS3_Patch
             {
                 // An exception from the query, or one outside the per-driver try, ends the whole
                 // loop. It marks failure and leaves every flag not yet cleared set to true.
-                ManagementObjectSearcher driverSearcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
-                ManagementObjectCollection drivers = driverSearcher.Get();
+                using ManagementObjectSearcher driverSearcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
+                using ManagementObjectCollection drivers = driverSearcher.Get();
                 string vendor = "";
                 string deviceName = "";
                 string driverDate = "";

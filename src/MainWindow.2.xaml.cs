@@ -196,6 +196,9 @@ namespace MS3_Patch
                                 }
                             };
                             applyFw.Start();
+                            // fdt2's output is drained as it comes, so a full pipe can't stall it.
+                            applyFw.BeginOutputReadLine();
+                            applyFw.BeginErrorReadLine();
                             // This waits at most 180 000 ms, three minutes. Neither the wait
                             // result nor the exit code is read, so a timeout or a failed flash is
                             // not reported and retOk stays true.

@@ -644,14 +644,17 @@ namespace MS3_Patch
         cmdLine.StartInfo.RedirectStandardError = true;
         cmdLine.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
         cmdLine.Start();
-        // A nonzero exit code returns false without attempting the upgrade.
+        // The output is read before the wait and stderr is drained, so a full pipe can't stall
+        // the tool. A nonzero exit code returns false without attempting the upgrade.
+        cmdLine.BeginErrorReadLine();
+        string output = cmdLine.StandardOutput.ReadToEnd();
         cmdLine.WaitForExit();
         if (cmdLine.ExitCode != 0)
         {
           LogMessage("Error reading eMMC Firmware version");
+          cmdLine.Dispose();
           return false;
         }
-        string output = cmdLine.StandardOutput.ReadToEnd();
         cmdLine.Dispose();
 
         // Matching is case-sensitive, and only the first revision is accepted in two casings. Only
@@ -708,10 +711,13 @@ namespace MS3_Patch
           cmdLine.StartInfo.RedirectStandardError = true;
           cmdLine.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
           cmdLine.Start();
+          cmdLine.BeginOutputReadLine();
+          cmdLine.BeginErrorReadLine();
           cmdLine.WaitForExit();
           if (cmdLine.ExitCode != 0)
           {
                 LogMessage("Error updating eMMC Firmware version");
+                cmdLine.Dispose();
                 return false;
             }
           cmdLine.Dispose();

@@ -47,8 +47,9 @@ namespace MS3_Patch
                 // The first file of the patch's package lists, lower-cased as the driver store
                 // names its folders.
                 string patchInf = (cellType == (UInt16)CellType.TypeEM7430) ? "swsd007430ijuniper.inf" : "swsd007455ijuniper.inf";
-                ManagementObjectSearcher driverSearcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
-                foreach (ManagementObject driver in driverSearcher.Get())
+                using ManagementObjectSearcher driverSearcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
+                using ManagementObjectCollection drivers = driverSearcher.Get();
+                foreach (ManagementObject driver in drivers)
                 {
                     string[] version = GetProperty(driver["DriverVersion"]).Split('.');
                     // The modem's composite parent matches too, with a Windows driver build that
@@ -152,8 +153,9 @@ namespace MS3_Patch
             bool bSuccess = false;
             try
             {
-                ManagementObjectSearcher deviceSearcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
-                foreach (ManagementObject device in deviceSearcher.Get())
+                using ManagementObjectSearcher deviceSearcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
+                using ManagementObjectCollection devices = deviceSearcher.Get();
+                foreach (ManagementObject device in devices)
                 {
                     if (GetProperty(device["DeviceID"]).StartsWith(CELLULAR_HW_ID_QD_BEGIN))
                     {

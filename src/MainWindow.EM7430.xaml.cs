@@ -129,6 +129,8 @@ namespace MS3_Patch
                                 }
                             };
                             applyFw.Start();
+                            applyFw.BeginOutputReadLine();
+                            applyFw.BeginErrorReadLine();
                             // As in ChangeEM7455Fw, neither the wait result nor the exit code is
                             // read.
                             applyFw.WaitForExit(180 * 1000);

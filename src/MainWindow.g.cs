@@ -14,6 +14,7 @@ namespace MS3_Patch {
             process.Start();
             if (!process.WaitForExit(10000)) {
                 LogMessage("Error waiting for sc.exe to query old M2Svc service");
+                process.Dispose();
                 return false;
             }
             if (1060 == process.ExitCode) {
@@ -43,12 +44,14 @@ namespace MS3_Patch {
                         process.Start();
                         if (!process.WaitForExit(60000)) {
                             LogMessage("Error waiting for sc.exe to delete old M2Svc service");
+                            process.Dispose();
                             return false;
                         }
                         if (0 == process.ExitCode) {
                             LogMessage("Deleted M2Svc service from the registry");
                         } else {
                             LogMessage("Error deleting M2Svc service from the registry.  sc.exe exitcode = " + process.ExitCode);
+                            process.Dispose();
                             return false;
                         }
                         process.Dispose();
@@ -78,12 +81,16 @@ namespace MS3_Patch {
                 process.Start();
                 if (!process.WaitForExit(60000)) {
                     LogMessage("Error waiting for sc.exe to add M2Svc service");
+                    process.Dispose();
                     return false;
                 }
                 if (0 == process.ExitCode) {
                     LogMessage("Added new M2Svc service to the registry.");
+                } else if (1073 == process.ExitCode) {
+                    LogMessage("M2Svc service is already in the registry.");
                 } else {
                     LogMessage("Error adding M2Svc service to the registry.  sc.exe exitcode = " + process.ExitCode);
+                    process.Dispose();
                     return false;
                 }
                 process.Dispose();
@@ -100,12 +107,14 @@ namespace MS3_Patch {
                 process.Start();
                 if (!process.WaitForExit(10000)) {
                     LogMessage("Error waiting for sc.exe to start M2Svc service");
+                    process.Dispose();
                     return false;
                 }
                 if (0 == process.ExitCode) {
                     LogMessage("New M2Svc service started");
                 } else {
                     LogMessage("Error starting new M2Svc service.  sc.exe exitcode = " + process.ExitCode);
+                    process.Dispose();
                     return false;
                 }
                 process.Dispose();
@@ -466,13 +475,17 @@ namespace MS3_Patch {
                 process.StartInfo.RedirectStandardError  = true;
                 process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 process.Start();
+                // The output is read before the wait and stderr is drained, so a full pipe can't
+                // stall the tool.
+                process.BeginErrorReadLine();
+                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 if (0 != process.ExitCode) {
                     LogMessage("Error getting touchscreen version");
+                    process.Dispose();
                     return null;
                 }
 
-                string output = process.StandardOutput.ReadToEnd();
                 process.Dispose();
                 return output;
             } catch (System.Exception ex) {

@@ -82,9 +82,8 @@ namespace MS3_Patch
             var certProc = new Process();
             certProc.StartInfo.FileName = Path.Combine(system32Folder, "certutil.exe");
             // -addstore -f puts the certificate in the TrustedPublisher store and overwrites a
-            // matching entry that is already there. This path is written out in full rather than
-            // built from dorneBexFolder.
-            certProc.StartInfo.Arguments = String.Format("-addstore -f TrustedPublisher \"c:\\Program Files\\DorneBex\\jscertC.cer\"");
+            // matching entry that is already there.
+            certProc.StartInfo.Arguments = String.Format("-addstore -f TrustedPublisher \"{0}\"", Path.Combine(dorneBexFolder, "jscertC.cer"));
             certProc.StartInfo.CreateNoWindow = true;
             certProc.StartInfo.UseShellExecute = false;
             certProc.StartInfo.RedirectStandardOutput = true;
