@@ -263,11 +263,10 @@ namespace MS3_Patch
       // Output for debugging purpose
       LogMessage(tbCurrentOs.Text);
       LogMessage(tbCurrentPatch.Text);
-      // Appends a literal ".0" to the patch version.
-      LogMessage("Running Patch Version " + PATCH_VERSION + "." + 0);
+      LogMessage("Running Patch Version " + PATCH_VERSION + "." + PATCH_SUB_VERSION);
 
-      // A build date above 24330 stops here, before the BIOS is queried.
-      if (buildJDate > 24330)
+      // A build date above PATCH_VERSION stops here, before the BIOS is queried.
+      if (buildJDate > PATCH_VERSION)
       {
         pngTopTextWarning.Visibility = Visibility.Visible;
         tbTopText.Text = Translate(os_is_newer);
@@ -275,7 +274,7 @@ namespace MS3_Patch
       }
       // Reapplying the same level is allowed: 24330 or 24330.0 proceeds, while 24330.1 or 24331
       // stops. A patch level of 0 always passes this check.
-      if (patchJDate > 24330 || (patchJDate == 24330 && superPatchJDate > 0))
+      if (patchJDate > PATCH_VERSION || (patchJDate == PATCH_VERSION && superPatchJDate > PATCH_SUB_VERSION))
       {
         pngTopTextWarning.Visibility = Visibility.Visible;
         tbTopText.Text = Translate(patch_is_newer);
@@ -802,9 +801,8 @@ namespace MS3_Patch
       {
         using (RegistryKey hklmKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
         {
-          // The scheme GUID in this path must match the one SetPowerConfig passes to powercfg.
           using (RegistryKey batteryBackupLevelKey = hklmKey.OpenSubKey(
-            "SYSTEM\\CurrentControlSet\\Control\\Power\\User\\PowerSchemes\\381b4222-f694-41f0-9685-ff5bb260df2e\\" + SUB_GUID_BATTERY + "\\" + SETTING_GUID_CRITICAL_BATTERY_LEVEL))
+            USER_POWER_SCHEME_REG_PATH + "\\" + POWER_SCHEME_BALANCED + "\\" + SUB_GUID_BATTERY + "\\" + SETTING_GUID_CRITICAL_BATTERY_LEVEL))
           {
             var value = batteryBackupLevelKey.GetValue(AC_SETTING_INDEX);
             // The cast requires a DWord value. Any other kind throws into the catch below.
@@ -826,14 +824,13 @@ namespace MS3_Patch
       }
       if (bNeedsFixAC)
       {
-        // 0x0.ToString() is "0", which is passed as the value index.
-        bSuccess &= SetPowerConfig(SUB_GUID_BATTERY, SETTING_GUID_CRITICAL_BATTERY_LEVEL, 0x0.ToString(), true, "critical battery level setting");
+        bSuccess &= SetPowerConfig(SUB_GUID_BATTERY, SETTING_GUID_CRITICAL_BATTERY_LEVEL, CRITICAL_BATTERY_INDEX.ToString(), true, "critical battery level setting");
         // bResetRequired is set whenever a fix is attempted, even if powercfg fails.
         bResetRequired = true;
       }
       if (bNeedsFixDC)
       {
-        bSuccess &= SetPowerConfig(SUB_GUID_BATTERY, SETTING_GUID_CRITICAL_BATTERY_LEVEL, 0x0.ToString(), false, "critical battery level setting");
+        bSuccess &= SetPowerConfig(SUB_GUID_BATTERY, SETTING_GUID_CRITICAL_BATTERY_LEVEL, CRITICAL_BATTERY_INDEX.ToString(), false, "critical battery level setting");
         bResetRequired = true;
       }
 
@@ -854,7 +851,7 @@ namespace MS3_Patch
         cmdLine.StartInfo.Arguments = "-SETDCVALUEINDEX ";
       }
       // Builds, for example, "-SETDCVALUEINDEX <scheme> <subGuid> <settingGuid> 0".
-      cmdLine.StartInfo.Arguments += "381b4222-f694-41f0-9685-ff5bb260df2e " + subGuid + " " + settingGuid + " " + index;
+      cmdLine.StartInfo.Arguments += POWER_SCHEME_BALANCED + " " + subGuid + " " + settingGuid + " " + index;
       cmdLine.StartInfo.CreateNoWindow = true;
       cmdLine.StartInfo.UseShellExecute = false;
       cmdLine.StartInfo.RedirectStandardOutput = true;

@@ -192,7 +192,7 @@ namespace MS3_Patch
         {
             // Integer division: if the maximum were 100, each step would add 16, and the five
             // calls in UpdateFilesThread would reach 80. The rest is filled at the end.
-            progressMajorValue += (MAX_PROGRESS_MAJOR_VALUE / 6);
+            progressMajorValue += (MAX_PROGRESS_MAJOR_VALUE / MAJOR_STEPS);
             if (progressMajorValue > MAX_PROGRESS_MAJOR_VALUE)
             {
                 // Safe guard to cap at top
@@ -420,10 +420,10 @@ namespace MS3_Patch
                         {
                             using (RegistryKey subKey = baseKey.OpenSubKey("SOFTWARE\\Juniper Systems", true))
                             {
-                                // The value stored is PATCH_VERSION followed by ".0"; for example,
-                                // 12 is stored as "12.0".
-                                subKey.SetValue("PatchJDate", PATCH_VERSION.ToString() + "." + 0.ToString(), RegistryValueKind.String);
-                                LogMessage("Patch version set to " + PATCH_VERSION.ToString() + "." + 0.ToString());
+                                // The value stored is PATCH_VERSION, a dot and PATCH_SUB_VERSION; for
+                                // example, "24330.0".
+                                subKey.SetValue("PatchJDate", PATCH_VERSION.ToString() + "." + PATCH_SUB_VERSION.ToString(), RegistryValueKind.String);
+                                LogMessage("Patch version set to " + PATCH_VERSION.ToString() + "." + PATCH_SUB_VERSION.ToString());
                             }
                         }
                     }

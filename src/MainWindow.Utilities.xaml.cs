@@ -209,46 +209,46 @@ namespace MS3_Patch {
                                         switch (iMajorVer) {
                                             case 3:
                                                 if (bMask6001) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FIN_03_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask6000) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FST_03_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7500) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= GLV_03_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501FBGA) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= STY_03_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501PoP) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= WET_03_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 }
                                                 break;
                                             case 4:
                                                 if (bMask6001) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FIN_04_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask6000) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FST_04_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7500) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= GLV_04_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501FBGA) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= STY_04_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501PoP) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= WET_04_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 }
@@ -259,7 +259,7 @@ namespace MS3_Patch {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask6000) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FST_05_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7500) {
@@ -271,18 +271,18 @@ namespace MS3_Patch {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501PoP) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= WET_05_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 }
                                                 break;
                                             case 6:
                                                 if (bMask6001) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FIN_06_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask6000) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= FST_06_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7500) {
@@ -290,11 +290,11 @@ namespace MS3_Patch {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501FBGA) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= STY_06_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 } else if (bMask7501PoP) {
-                                                    if (iVersion >= 19) {
+                                                    if (iVersion >= WET_06_VER) {
                                                         bLaunchTouchApp = false;
                                                     }
                                                 }
@@ -605,7 +605,7 @@ namespace MS3_Patch {
 
         private bool IsQdloaderEnabled()
         {
-            comPortNameQd = GetComPortName("{4d36e978-e325-11ce-bfc1-08002be10318}", CELLULAR_HW_ID_QD_BEGIN, "");
+            comPortNameQd = GetComPortName("{4d36e978-e325-11ce-bfc1-08002be10318}", CELLULAR_HW_ID_QD_BEGIN, CELLULAR_HW_ID_END_QD);
             return comPortNameQd.Contains("COM");
         }
 
