@@ -41,7 +41,7 @@ namespace MS3_Patch
                 LogMessage("Failed to remove deprecated MS3 Modem Tool");
             }
 
-            // Loop here to continue water marking until cell is functioning
+            // Loop here until cell is functioning
             //  or max iterations hit
             for (int i = 0; (i < 8) && (!functioning); i++)
             {

@@ -83,8 +83,8 @@ namespace MS3_Patch
                 mboardRev = 10;
             }
 
-            // Some Intel camera drivers matter only if the system is using the Camera for leader vs. grid
-            bool bUsingCameraForLeaderGrid = false;
+            // The registry can select the May 2017 set of Intel camera drivers instead of the Nov 2017 one
+            bool bUsingMay2017CameraDrivers = false;
             try
             {
                 // The 64-bit view is opened explicitly so the same key is read whether this
@@ -100,7 +100,7 @@ namespace MS3_Patch
                         object keyValue = juniperKey.GetValue("Camera_Driver_Set");
                         if ((keyValue != null) && (keyValue.Equals("May2017")))
                         {
-                            bUsingCameraForLeaderGrid = true;
+                            bUsingMay2017CameraDrivers = true;
                             LogMessage("Using May 2017 camera driver set");
                         }
                     }
@@ -268,7 +268,7 @@ namespace MS3_Patch
                                 // against the May2017 target and true is passed as the force
                                 // argument. The same holds for all four camera drivers. Otherwise
                                 // the Nov2017 target applies with false.
-                                if (bUsingCameraForLeaderGrid)
+                                if (bUsingMay2017CameraDrivers)
                                 {
                                     bForceUpdateAndUninstall = true;
                                     nCompareResult = CompareDriverVersions(thisDriverInfo, _May2017_AVCameraStream_VERSION);
@@ -284,7 +284,7 @@ namespace MS3_Patch
                                 bAVCameraUpdateRequired = false;
                                 break;
                             case _ISP_DRIVER_DEVICE_NAME:
-                                if (bUsingCameraForLeaderGrid)
+                                if (bUsingMay2017CameraDrivers)
                                 {
                                     bForceUpdateAndUninstall = true;
                                     nCompareResult = CompareDriverVersions(thisDriverInfo, _May2017_ISP_VERSION);
@@ -300,7 +300,7 @@ namespace MS3_Patch
                                 bCameraISPUpdateRequired = false;
                                 break;
                             case _FlashTps61311_DRIVER_DEVICE_NAME:
-                                if (bUsingCameraForLeaderGrid)
+                                if (bUsingMay2017CameraDrivers)
                                 {
                                     bForceUpdateAndUninstall = true;
                                     nCompareResult = CompareDriverVersions(thisDriverInfo, _May2017_FlashTps61311_VERSION);
@@ -351,7 +351,7 @@ namespace MS3_Patch
                         bool bForceUpdateAndUninstall = false;
                         if (deviceName == _ControlLogic_DRIVER_DEVICE_NAME)
                         {
-                            if (bUsingCameraForLeaderGrid)
+                            if (bUsingMay2017CameraDrivers)
                             {
                                 bForceUpdateAndUninstall = true;
                                 nCompareResult = CompareDriverVersions(thisDriverInfo, _May2017_ControlLogic_VERSION);
@@ -624,7 +624,7 @@ namespace MS3_Patch
             if (bAVCameraUpdateRequired)
             {
                 bool updatedUninstalled;
-                if (bUsingCameraForLeaderGrid)
+                if (bUsingMay2017CameraDrivers)
                 {
                     // The May2017 set carries both 32- and 64-bit user-mode files (17 names); the
                     // Nov2017 set below carries only the 64-bit ones (12 names). Only the May2017
@@ -642,7 +642,7 @@ namespace MS3_Patch
             if (bCameraISPUpdateRequired)
             {
                 bool updatedUninstalled;
-                if (bUsingCameraForLeaderGrid)
+                if (bUsingMay2017CameraDrivers)
                 {
                     bSuccess = UpdateDriver(_ISP_DRIVER_DEVICE_NAME, new string[] { "iaisp64.inf", "iaisp64.cat", "iaisp64.sys" }, new byte[][] { Properties.Resources.May2017_cam_IspInf, Properties.Resources.May2017_cam_IspCat, Properties.Resources.May2017_cam_IspSys }, out updatedUninstalled, false) && bSuccess;
                 }
@@ -655,7 +655,7 @@ namespace MS3_Patch
             if (bCameraFlashDriverUpdateRequired)
             {
                 bool updatedUninstalled;
-                if (bUsingCameraForLeaderGrid)
+                if (bUsingMay2017CameraDrivers)
                 {
                     bSuccess = UpdateDriver(_FlashTps61311_DRIVER_DEVICE_NAME, new string[] { "tps61311.inf", "tps61311.cat", "tps61311.sys" }, new byte[][] { Properties.Resources.May2017_cam_tps61311Inf, Properties.Resources.May2017_cam_tps61311Cat, Properties.Resources.May2017_cam_tps61311Sys }, out updatedUninstalled, false) && bSuccess;
                 }
@@ -668,7 +668,7 @@ namespace MS3_Patch
             if (bCameraControlLogicUpdateRequired)
             {
                 bool updatedUninstalled;
-                if (bUsingCameraForLeaderGrid)
+                if (bUsingMay2017CameraDrivers)
                 {
                     bSuccess = UpdateDriver(_ControlLogic_DRIVER_DEVICE_NAME, new string[] { "skccontroller.inf", "skccontroller.cat", "skccontroller.sys" }, new byte[][] { Properties.Resources.May2017_cam_SkcControllerInf, Properties.Resources.May2017_cam_SkcControllerCat, Properties.Resources.May2017_cam_SkcControllerSys }, out updatedUninstalled, false) && bSuccess;
                 }

@@ -27,9 +27,9 @@ namespace MS3_Patch
         /// </summary>
         bool ChangeEM7455Fw()
         {
-            string soughtint6700 = "";
-            string soughtint7560 = "";
-            string soughtint9750 = "";
+            string soughtAtt = "";
+            string soughtVerizon = "";
+            string soughtGeneric = "";
 
             bool retOk = true; // true only if it looks like a cell driver might be installed this opportunity
 
@@ -49,15 +49,15 @@ namespace MS3_Patch
                 // step.
                 if (primaryfw.Equals("001.003"))
                 {
-                    soughtint6700 = "002.049_005 02.30.01.01_ATT";
-                    soughtint7560 = "002.052_004 02.30.01.01_VERIZON";
-                    soughtint9750 = "002.045_002 02.30.01.01_GENERIC";
+                    soughtAtt = "002.049_005 02.30.01.01_ATT";
+                    soughtVerizon = "002.052_004 02.30.01.01_VERIZON";
+                    soughtGeneric = "002.045_002 02.30.01.01_GENERIC";
                 }
                 else if (primaryfw.Equals("001.002"))
                 {
-                    soughtint6700 = "002.049_004 02.30.01.01_ATT";
-                    soughtint7560 = "002.052_002 02.30.01.01_VERIZON";
-                    soughtint9750 = "002.045_001 02.30.01.01_GENERIC";
+                    soughtAtt = "002.049_004 02.30.01.01_ATT";
+                    soughtVerizon = "002.052_002 02.30.01.01_VERIZON";
+                    soughtGeneric = "002.045_001 02.30.01.01_GENERIC";
                 }
                 else
                 {
@@ -66,14 +66,14 @@ namespace MS3_Patch
 
                 // retOk can only be true here after one of the two known PRIs set all three names,
                 // so the length checks always pass when reached.
-                if ((true == retOk) && (0 < soughtint6700.Length) && (0 < soughtint7560.Length) && (0 < soughtint9750.Length))
+                if ((true == retOk) && (0 < soughtAtt.Length) && (0 < soughtVerizon.Length) && (0 < soughtGeneric.Length))
                 {
                     // Each flag starts true and is cleared when its image turns up in curFw, so
                     // true means that image is still missing from the modem. If any of the three
                     // is still true after the loop, the flash below runs.
-                    bool found6700 = true;
-                    bool found7560 = true;
-                    bool found9750 = true;
+                    bool missingAtt = true;
+                    bool missingVerizon = true;
+                    bool missingGeneric = true;
 
                     // From here, retOk turns true only if some image is deleted or some wanted
                     // image is missing. If curFw already holds exactly the three wanted images,
@@ -83,26 +83,26 @@ namespace MS3_Patch
 
                     for (int i=0; i < curFw.Count; ++i)
                     {
-                        if ((!curFw[i].Equals(soughtint6700)) && (!curFw[i].Equals(soughtint7560)) && (!curFw[i].Equals(soughtint9750)))
+                        if ((!curFw[i].Equals(soughtAtt)) && (!curFw[i].Equals(soughtVerizon)) && (!curFw[i].Equals(soughtGeneric)))
                         {
                             DeleteCarrierFw(curFw[i]);
                             retOk = true; // change anything and it means a cell driver might be installed this opportunity
                         }
-                        else if (curFw[i].Equals(soughtint6700))
+                        else if (curFw[i].Equals(soughtAtt))
                         {
-                            found6700 = false;
+                            missingAtt = false;
                         }
-                        else if (curFw[i].Equals(soughtint7560))
+                        else if (curFw[i].Equals(soughtVerizon))
                         {
-                            found7560 = false;
+                            missingVerizon = false;
                         }
-                        else if (curFw[i].Equals(soughtint9750))
+                        else if (curFw[i].Equals(soughtGeneric))
                         {
-                            found9750 = false;
+                            missingGeneric = false;
                         }
                     }
 
-                    if (found6700 || found7560 || found9750)
+                    if (missingAtt || missingVerizon || missingGeneric)
                     {
                         retOk = true;
 

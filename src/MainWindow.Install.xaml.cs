@@ -229,18 +229,18 @@ namespace MS3_Patch
             // before keeps its value. A failure at the first read leaves every date at 0, which
             // passes the checks below.
             buildJDate = uint.Parse((string)jsKey.GetValue("BuildJDate", "0"));
-            string sPatjeDate = (string)jsKey.GetValue("PatchJDate", "0");
+            string sPatchJDate = (string)jsKey.GetValue("PatchJDate", "0");
             // PatchJDate is either "N" or "N.M": "24330.2" gives patchJDate 24330 and
             // superPatchJDate 2. Anything after a second dot is ignored.
-            if (sPatjeDate.Contains("."))
+            if (sPatchJDate.Contains("."))
             {
-              string[] sPatchJdateSplit = sPatjeDate.Split('.');
+              string[] sPatchJdateSplit = sPatchJDate.Split('.');
               patchJDate = uint.Parse(sPatchJdateSplit[0]);
               superPatchJDate = uint.Parse(sPatchJdateSplit[1]);
             }
             else
             {
-              patchJDate = uint.Parse(sPatjeDate);
+              patchJDate = uint.Parse(sPatchJDate);
             }
           }
         }

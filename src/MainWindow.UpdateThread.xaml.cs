@@ -231,7 +231,7 @@ namespace MS3_Patch
             // Variables set for various criteria
             bool bRunM2AppKeypadHlprAgn = false;
             bool bRebootRequired = false;
-            bool bReapplyBias = true;
+            bool bBatteryMessageNeeded = true;
             bool bUpdateOk = true;
 
             // Only devices flagged bMesa3 are processed. Others return at once without touching
@@ -348,8 +348,8 @@ namespace MS3_Patch
                 bUpdateOk = UpdateAppsAndFiles(ref bRunM2AppKeypadHlprAgn) && bUpdateOk;
                 ProgressMajorInc();
 
-                // Driver install and ensttools
-                bUpdateOk = UpdateDrivers(ref bRebootRequired, ref bRunM2AppKeypadHlprAgn, ref bReapplyBias) && bUpdateOk;
+                // Driver install
+                bUpdateOk = UpdateDrivers(ref bRebootRequired, ref bRunM2AppKeypadHlprAgn, ref bBatteryMessageNeeded) && bUpdateOk;
                 ProgressMajorInc();
 
                 // Touchscreen profile version check
@@ -489,7 +489,7 @@ namespace MS3_Patch
                 {
                     // The non-short-circuit | evaluates both flags but gives the same result as
                     // ||.
-                    if (bUpdateCell | bReapplyBias)
+                    if (bUpdateCell | bBatteryMessageNeeded)
                     {
                         MessageBox.Show(Translate(reboot_needed_wait_for_cell_and_battery));
                     }

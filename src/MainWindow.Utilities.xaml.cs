@@ -458,8 +458,8 @@ namespace MS3_Patch {
         //
 
         private string ReadRawTouchInfo() {
-            string filenage = System.IO.Path.Combine(profilesFolder, "MxtUpdater.exe");
-            if (!System.IO.File.Exists(filenage)) {
+            string filename = System.IO.Path.Combine(profilesFolder, "MxtUpdater.exe");
+            if (!System.IO.File.Exists(filename)) {
                 LogMessage("Error getting touchscreen version, missing MxtUpdater.exe");
                 return null;
             }
@@ -612,8 +612,8 @@ namespace MS3_Patch {
         private string GetComPortName(string classId, string hwIdBegin, string hwIdEnd)
         {
             string comPortName = "";
-            System.Guid modem = new System.Guid(classId);
-            nint hDevInfoSet = NativeMethods.SetupDiGetClassDevs(ref modem, null, System.IntPtr.Zero, NativeMethods.DIGCF_PRESENT);
+            System.Guid classGuid = new System.Guid(classId);
+            nint hDevInfoSet = NativeMethods.SetupDiGetClassDevs(ref classGuid, null, System.IntPtr.Zero, NativeMethods.DIGCF_PRESENT);
             if (new System.IntPtr(-1) != hDevInfoSet)  {
                 try {
                     nint pBuf = System.Runtime.InteropServices.Marshal.AllocHGlobal(512);
@@ -622,7 +622,7 @@ namespace MS3_Patch {
                     da.cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeMethods.SP_DEVINFO_DATA));
                     for (uint i = 0; NativeMethods.SetupDiEnumDeviceInfo(hDevInfoSet, i, ref da); i++) {
                         uint devInfoFlags;
-                        uint cbHeadersUgh;
+                        uint unused;
                         bool fGetHardwareIdWorked = NativeMethods.SetupDiGetDeviceRegistryProperty(
                             hDevInfoSet,
                             ref da,
@@ -630,7 +630,7 @@ namespace MS3_Patch {
                             out devInfoFlags,
                             pBuf,
                             512,
-                            out cbHeadersUgh);
+                            out unused);
 
                         if (fGetHardwareIdWorked) {
                             string hwid = System.Runtime.InteropServices.Marshal.PtrToStringAuto(pBuf);
@@ -648,7 +648,7 @@ namespace MS3_Patch {
                                 if (new System.IntPtr(-1) != hKey) {
                                     uint size = 512;
                                     NativeMethods.MemSet(pBuf, 0, 512);
-                                    if (0 == NativeMethods.RegQueryValueEx(hKey, "PortName", System.IntPtr.Zero, out cbHeadersUgh, pBuf, ref size)) {
+                                    if (0 == NativeMethods.RegQueryValueEx(hKey, "PortName", System.IntPtr.Zero, out unused, pBuf, ref size)) {
                                         comPortName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(pBuf);
                                     }
 
