@@ -247,10 +247,8 @@ namespace MS3_Patch
 
                     Thread.Sleep(3 * 1000);
 
-                    bool darn;
-
                     // The two arrays are paired by index. The carrier images in this 5048 set are
-                    // the five ChangeEM7430Fw keeps. darn is not read.
+                    // the five ChangeEM7430Fw keeps.
                     if (true == UpdateDriver(
                             "7430 Cell Driver",
                             new string[]
@@ -359,7 +357,7 @@ namespace MS3_Patch
                                 Properties.Resources.c7430_5048_swmbbnode00Dll_amd64,
                                 Properties.Resources.c7430_5048_swmbbnode00Dll_x86
                             },
-                            out darn,
+                            out _,
                             true))
                     {
                         WaitForPackageRegistryUpdate(CellPackage._5048);
@@ -379,7 +377,6 @@ namespace MS3_Patch
                 LogMessage("Cell driver is completely missing, installing 5223 cell driver package");
                 retOk = true;
 
-                bool darn;
                 if (true == UpdateDriver(
                         "7430 Cell Driver",
                         new string[]
@@ -482,7 +479,7 @@ namespace MS3_Patch
                             Properties.Resources.c7430_5223_swmbbnode00Dll_amd64,
                             Properties.Resources.c7430_5223_swmbbnode00Dll_x86
                         },
-                        out darn,
+                        out _,
                         true))
                 {
                     WaitForPackageRegistryUpdate(CellPackage._5223);

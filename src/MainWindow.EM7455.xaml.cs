@@ -335,13 +335,10 @@ namespace MS3_Patch
                     // unknown-package one.
                     Thread.Sleep(3 * 1000);
 
-                    bool darn;
-
                     // The two arrays are paired by index: each resource is written to the path at
                     // the same position, so both must keep the same length and order. The carrier
                     // images in this 5048 set (ATT 002.049_004, VERIZON 002.052_002, GENERIC
-                    // 002.045_001) are the ones ChangeEM7455Fw keeps for PRI 001.002. darn is not
-                    // read.
+                    // 002.045_001) are the ones ChangeEM7455Fw keeps for PRI 001.002.
                     if (true == UpdateDriver(
                             "7455 Cell Driver",
                             new string[]
@@ -450,7 +447,7 @@ namespace MS3_Patch
                                 Properties.Resources.c7455_5048_swmbbnode00Dll_amd64,
                                 Properties.Resources.c7455_5048_swmbbnode00Dll_x86
                             },
-                            out darn,
+                            out _,
                             true))
                     {
                         // This is only reached when UpdateDriver returns true; retOk is true
@@ -472,7 +469,6 @@ namespace MS3_Patch
                 LogMessage("Cell driver is completely missing, installing 5223 cell driver package");
                 retOk = true;
 
-                bool darn;
                 if (true == UpdateDriver(
                         "7455 Cell Driver",
                         new string[]
@@ -581,7 +577,7 @@ namespace MS3_Patch
                             Properties.Resources.c7455_5223_swmbbnode00Dll_amd64,
                             Properties.Resources.c7455_5223_swmbbnode00Dll_x86
                         },
-                        out darn,
+                        out _,
                         true))
                 {
                     WaitForPackageRegistryUpdate(CellPackage._5223);

@@ -1,5 +1,5 @@
 namespace MS3_Patch {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow : System.Windows.Window {
         private bool CheckAndUpdateM2Svc() {
             bool bAddNew = false;
             bool bServiceExists = true;
@@ -335,8 +335,7 @@ namespace MS3_Patch {
         }
 
         private bool UpdateAppIfNeeded(string path, string appName, MainWindow.APP_VER_INFO vi, byte[] data) {
-            bool bAppWasUpdated;
-            return UpdateAppIfNeeded(path, appName, vi, data, out bAppWasUpdated);
+            return UpdateAppIfNeeded(path, appName, vi, data, out _);
         }
         
         // Stops running instances of an app, deletes the old file,
